@@ -77,8 +77,8 @@ public static class ShotSimulator
             ProjectilePhysics.Integrate(ref pos, ref vel, dt, windAccelX, dragCoefficient);
             t += dt;
 
-            // Leaving the sides or rising above 280 counts as a miss.
-            if (pos.X < -20f || pos.X > terrain.WorldWidth + 40f || pos.Y > 280f)
+            // Leaving the sides or rising above 260 counts as a miss, as in GameSession.
+            if (pos.X < -20f || pos.X > terrain.WorldWidth + 40f || pos.Y > 260f)
                 return false;
 
             if (target.Contains(pos))

@@ -555,7 +555,7 @@ public sealed class GameSession
         float groundY = MathF.Min(Scenario.MortarBase.Y, Scenario.TargetBase.Y) - 5f;
         return ProjectilePhysics.SamplePredictedArc(
             muzzle, AngleDeg, MuzzleSpeed, Scenario.WindAccelX, Scenario.DragCoefficient,
-            sampleInterval: 18f, groundY: groundY, dt: 0.04f);
+            maxTime: 18f, minY: groundY, dt: 0.04f);
     }
 
     public void ResetStats()
