@@ -85,9 +85,9 @@ public sealed class AssetTests
     }
 
     [Fact]
-    public void TheTargetPictureGivesWayToRubbleWhenDestroyed()
+    public async Task TheTargetPictureGivesWayToRubbleWhenDestroyed()
     {
-        TargetArt.InitializeAsync().Wait();
+        await TargetArt.InitializeAsync();
         Assert.Null(TargetArt.Get(TargetKind.Building));
         Assert.All(TargetKindInfo.All.Skip(1), info => Assert.NotNull(TargetArt.Get(info.Kind)));
 

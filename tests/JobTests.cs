@@ -59,6 +59,22 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void HudDimsFireWhileNoShellCanBeFired()
+    {
+        using var app = new HostDriver();
+        double FireOpacity() => app.Host.Invoke(() => ((Button)app.Host.Page.FindByName("FireButton")!).Opacity);
+        Assert.Equal(1.0, FireOpacity());
+
+        // 24 shells in the air is the most a session flies; the 25th press does nothing.
+        app.Run(Enumerable.Repeat("key Space", 25).ToArray());
+        Assert.Equal("0/24 (0%) streak 0", app.Show()["StatsLabel"]);
+        Assert.Equal(0.55, FireOpacity());
+
+        app.Run("key R");
+        Assert.Equal(1.0, FireOpacity());
+    }
+
+    [Fact]
     public void NewButtonAndRKeyBringANewBattlefield()
     {
         using var app = new HostDriver();
@@ -95,7 +111,7 @@ public sealed class JobTests
         var kept = again.Show();
         Assert.Equal(("on", "2.5×", "off"), (kept["TrajectorySwitch"], kept["FlightSpeedValueLabel"], kept["Random"]));
         var tile = again.Host.Invoke(() => (Border)((Grid)again.Host.Page.FindByName("TargetGrid")!).Children[3]);
-        Assert.Equal(Color.FromArgb("#7EC8E3"), ((SolidColorBrush)tile.Stroke).Color);
+        Assert.Equal(Color.FromArgb("#7EC8E3"), ((SolidColorBrush)tile.Stroke!).Color);
         // The round's target is the monster truck's placeholder picture.
         again.Run("wait 0.1");
         using var frame = again.Shot();

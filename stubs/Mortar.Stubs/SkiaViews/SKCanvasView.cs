@@ -6,7 +6,7 @@ using SkiaSharp.Views.Maui;
 
 namespace SkiaSharp.Views.Maui
 {
-    public class SKPaintSurfaceEventArgs(SKSurface surface, SKImageInfo info) : EventArgs
+    public sealed class SKPaintSurfaceEventArgs(SKSurface surface, SKImageInfo info) : EventArgs
     {
         public SKSurface Surface { get; } = surface;
         public SKImageInfo Info { get; } = info;
