@@ -18,12 +18,11 @@ static class Sessions
     }
 
     /// <summary>Flat ground 10 m high, no wind and no drag, mortar at x 20 and target at <paramref name="targetX"/>.</summary>
-    public static GameSession Flat(float targetX, float wind = 0f) => On(new Scenario
+    public static GameSession Flat(float targetX) => On(new Scenario
     {
         Terrain = new HeightMap(420f, [10f, 10f]),
         MortarBase = new Vector2(20f, 10f),
         TargetBase = new Vector2(targetX, 10f),
-        WindAccelX = wind,
     });
 
     /// <summary>Fires at <paramref name="angle"/> and <paramref name="power"/> and steps 20 ms ticks until no shell flies.</summary>

@@ -4,11 +4,15 @@ namespace Mortar.Game.Terrain;
 public sealed class HeightMap
 {
     private readonly float[] _heights;
+    // The heights never change, so the highest sample is found once; the ridge check reads it on
+    // every flight substep.
+    private readonly int _peakIndex;
 
     public HeightMap(float worldWidth, float[] heights)
     {
         WorldWidth = worldWidth;
         _heights = heights;
+        _peakIndex = Array.IndexOf(heights, heights.Max());
     }
 
     public float WorldWidth { get; }
@@ -29,8 +33,8 @@ public sealed class HeightMap
         return _heights[i] + (_heights[i + 1] - _heights[i]) * frac;
     }
 
-    public float MaxHeight() => _heights.Max();
+    public float MaxHeight() => _heights[_peakIndex];
 
     /// <summary>X of the highest sample.</summary>
-    public float PeakX() => XAtIndex(Array.IndexOf(_heights, MaxHeight()));
+    public float PeakX() => XAtIndex(_peakIndex);
 }

@@ -7,10 +7,7 @@ namespace Microsoft.UI.Xaml
 {
     public enum FocusState
     {
-        Unfocused,
-        Pointer,
-        Keyboard,
-        Programmatic,
+        Programmatic = 3,
     }
 
     public class FrameworkElement
@@ -58,7 +55,6 @@ namespace Microsoft.UI.Xaml.Input
     [Flags]
     public enum ManipulationModes : uint
     {
-        None = 0,
         TranslateX = 1,
         System = 0x10000,
     }
