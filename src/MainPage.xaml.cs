@@ -311,7 +311,7 @@ public partial class MainPage : ContentPage
             return;
         _session.ShowTrajectory = e.Value;
         Preferences.Default.Set(PrefTrajectory, e.Value);
-        StatusLabel.Text = e.Value ? "Trajectory preview ON — dotted aim arc visible" : "Trajectory preview OFF";
+        _session.StatusMessage = e.Value ? "Trajectory preview ON — dotted aim arc visible" : "Trajectory preview OFF";
         SyncHud();
         _canvas.RequestRedraw();
     }

@@ -85,6 +85,24 @@ public sealed class AssetTests
     }
 
     [Fact]
+    public void AWhistleStillBeingMadeWhenTheScenarioChangesFallsSilent()
+    {
+        var manager = new RecordingAudioManager { WhistleHold = new(false) };
+        var session = Sessions.On(Scenario.CreateRandom(5));
+        using var audio = new GameAudio(manager);
+        audio.Bind(session);
+        bool incoming = false;
+        session.IncomingStarted += _ => incoming = true;
+        session.Fire();
+        for (int tick = 0; tick < 2000 && !incoming; tick++) session.Update(0.02f);
+
+        manager.WaitFor(players => players.Any(p => p.IsWhistle));
+        session.NewScenario();
+        manager.WhistleHold.Set();
+        manager.WaitFor(players => players.Any(p => p.IsWhistle && p.Played && p.Stopped));
+    }
+
+    [Fact]
     public async Task TheTargetPictureGivesWayToRubbleWhenDestroyed()
     {
         await TargetArt.InitializeAsync();
@@ -119,6 +137,9 @@ public sealed class AssetTests
         static readonly int WhistleLength = ProceduralSfx.IncomingWhistleWav().Length;
         readonly List<Player> _players = [];
 
+        /// <summary>When set, a whistle's player is not handed back until this is signalled.</summary>
+        public ManualResetEventSlim? WhistleHold { get; init; }
+
         public List<Player> Players
         {
             get { lock (_players) return [.. _players]; }
@@ -128,6 +149,7 @@ public sealed class AssetTests
         {
             var player = new Player(audioStream.Length == WhistleLength);
             lock (_players) _players.Add(player);
+            if (player.IsWhistle) WhistleHold?.Wait();
             return player;
         }
 

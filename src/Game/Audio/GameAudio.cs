@@ -90,6 +90,7 @@ public sealed class GameAudio : IDisposable
             try
             {
                 WhistleVoice? capped = null;
+                var voice = new WhistleVoice();
                 lock (_gate)
                 {
                     if (_whistles.ContainsKey(shellId)) return;  // this shell's whistle is already sounding
@@ -99,6 +100,9 @@ public sealed class GameAudio : IDisposable
                         // guaranteed to be the oldest whistle.
                         foreach (var key in _whistles.Keys) { _whistles.Remove(key, out capped); break; }
                     }
+                    // The voice is registered before its player is made, so a repeat start finds it
+                    // and a stop arriving meanwhile removes it.
+                    _whistles[shellId] = voice;
                 }
                 // Teardown of the voice we capped happens off the lock, on this same ThreadPool thread.
                 if (capped is not null) KillVoice(capped);
@@ -108,10 +112,11 @@ public sealed class GameAudio : IDisposable
                 // Whistles play at 72% of the master volume.
                 player.Volume = _volume * 0.72f;
                 player.Loop = false;
-                var voice = new WhistleVoice { Player = player, Stream = stream };
-                // The voice is registered before Play so a stop arriving now can find and kill it.
-                lock (_gate) _whistles[shellId] = voice;
+                lock (_gate) { voice.Player = player; voice.Stream = stream; }
                 player.Play();
+                // A stop that removed the voice before or during Play is carried out here.
+                lock (_gate) { if (_whistles.ContainsValue(voice)) return; }
+                KillVoice(voice);
             }
             catch { /* silence is an acceptable failure mode */ }
         });

@@ -329,9 +329,10 @@ public sealed class GameRenderer : IDisposable
         using var path = new SKPath();
         path.MoveTo(arc[0].X, arc[0].Y);
         for (int i = 1; i < arc.Count; i++) path.LineTo(arc[i].X, arc[i].Y);
-        // A new dash effect is made each call and cleared after; dash lengths are in world meters
-        // because the canvas is scaled.
-        _stroke.PathEffect = SKPathEffect.CreateDash(new[] { 1.8f, 1.4f }, 0f);
+        // A new dash effect is made each call, cleared after and disposed; dash lengths are in world
+        // meters because the canvas is scaled.
+        using var dash = SKPathEffect.CreateDash(new[] { 1.8f, 1.4f }, 0f);
+        _stroke.PathEffect = dash;
         // Must contrast against both sky and terrain: dark navy on snow, pale cyan on rock/grass.
         var arcColor = lightTerrain
             ? new SKColor(10, 64, 112, 208)

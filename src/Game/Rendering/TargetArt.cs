@@ -13,6 +13,7 @@ public static class TargetArt
     private static readonly Dictionary<TargetKind, SKBitmap?> Cache = new();
     private static bool _started;
     private static Task _init = Task.CompletedTask;
+    private static int _generation;  // raised by Dispose; a load still running then disposes what it loads and stops
 
     public static bool IsReady => _started && _init.IsCompleted;
 
@@ -37,13 +38,17 @@ public static class TargetArt
 
     private static async Task LoadAllAsync()
     {
+        var generation = _generation;
         foreach (var info in TargetKindInfo.All)
         {
             if (info.AssetFile is null) continue;
             var kind = info.Kind;
             // Loads one file at a time; a kind whose load fails is cached as null rather than left
             // missing.
-            Cache[kind] = await LoadAsync(info.AssetFile).ConfigureAwait(false);
+            var bmp = await LoadAsync(info.AssetFile).ConfigureAwait(false);
+            lock (Cache) if (generation == _generation) { Cache[kind] = bmp; continue; }
+            bmp?.Dispose();
+            return;
         }
     }
 
@@ -77,6 +82,7 @@ public static class TargetArt
     public static void Dispose()
     {
         // Bitmaps are disposed here, so callers must not keep ones returned by Get past this call.
+        lock (Cache) _generation++;
         foreach (var bmp in Cache.Values)
             bmp?.Dispose();
         Cache.Clear();

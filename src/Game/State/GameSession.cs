@@ -80,7 +80,7 @@ public sealed class GameSession
     /// </summary>
     public float LastMissDistance { get; private set; } = -1f;
     public FireResult LastResult { get; private set; }
-    public string StatusMessage { get; private set; } = "Adjust angle & power, then Fire!";
+    public string StatusMessage { get; internal set; } = "Adjust angle & power, then Fire!";
     public float ScreenShake { get; private set; }
 
     /// <summary>
