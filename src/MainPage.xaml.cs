@@ -212,7 +212,7 @@ public partial class MainPage : ContentPage
         _suppressSlider = true;
         // The power is clamped to the PowerSlider range, 30–100, so nudges of ±2 stop at the ends,
         // e.g. 99 + 2 gives 100.
-        PowerSlider.Value = Math.Clamp(PowerSlider.Value + d, 30, 100);
+        PowerSlider.Value = Math.Clamp(PowerSlider.Value + d, PowerSlider.Minimum, PowerSlider.Maximum);
         _session.Power = (float)PowerSlider.Value;
         _suppressSlider = false;
         SyncAimReadouts();
@@ -403,7 +403,7 @@ public partial class MainPage : ContentPage
         _audio.Enabled = Preferences.Default.Get(PrefSound, defaultValue: true);
         // The stored speed is snapped on read as well, so a value saved outside the allowed steps
         // still loads as one of them.
-        _session.FlightSpeedMultiplier = FlightSpeed.Snap(Preferences.Default.Get(PrefFlightSpeed, defaultValue: 1f));   // snapped on read too
+        _session.FlightSpeedMultiplier = FlightSpeed.Snap(Preferences.Default.Get(PrefFlightSpeed, defaultValue: 1f));
         // If no target is stored, the string "Building" is parsed; Random defaults to on.
         _session.SelectedTarget = TargetKindInfo.Parse(Preferences.Default.Get(PrefTarget, "Building"));
         _session.RandomTarget = Preferences.Default.Get(PrefRandomTarget, defaultValue: true);

@@ -1,5 +1,6 @@
 using System.Numerics;
 using Mortar.Game.Entities;
+using Mortar.Game.Physics;
 using Mortar.Game.State;
 using Mortar.Game.Terrain;
 using SkiaSharp;
@@ -19,7 +20,7 @@ public sealed class GameRenderer : IDisposable
     private readonly SKPaint _sprite;
 
     // Snapshot collections reused every frame — avoids LINQ/ToList allocations.
-    private readonly List<ShellProjectile> _shellSnap = new(24);
+    private readonly List<ShellProjectile> _shellSnap = new(GameSession.MaxLiveShells);
     private readonly List<ShotTrail> _trailSnap       = new(16);
     private readonly List<Particle>  _particleSnap    = new(128);
 
@@ -39,7 +40,7 @@ public sealed class GameRenderer : IDisposable
         var scenario = session.Scenario;
 
         float worldWidthM = scenario.Terrain.WorldWidth;
-        float worldHeightM = MathF.Max(220f, scenario.Terrain.MaxHeight() + 40f);
+        float worldHeightM = MathF.Max(WorldUnits.DefaultHeight, scenario.Terrain.MaxHeight() + 40f);
         float padL = 4f, padR = 4f, padT = 4f, padB = 4f;
         float drawWidth = info.Width - padL - padR;
         float drawHeight = info.Height - padT - padB;
@@ -259,13 +260,13 @@ public sealed class GameRenderer : IDisposable
         AppendTrail(trailPath, points, 0, stride);
         // Fades by the age of the first (oldest) point: age 0 gives alpha 160, age 1.5 gives 90,
         // age 3 or more holds at 20.
-        byte baseAlpha = (byte)Math.Clamp(Math.Clamp(1f - points[0].Age / 3f, 0, 1) * 140f + 20f, 0f, 160f);
+        byte baseAlpha = (byte)Math.Clamp(Math.Clamp(1f - points[0].Age / TrailSmoke.Lifetime, 0, 1) * 140f + 20f, 0f, 160f);
 
         _stroke.StrokeCap = SKStrokeCap.Round;
         _stroke.StrokeJoin = SKStrokeJoin.Round;
         if (lightTerrain)
         {
-            _stroke.Color = new SKColor(255, 255, 255, (byte)Math.Min(180, (int)baseAlpha + 20));
+            _stroke.Color = new SKColor(255, 255, 255, (byte)Math.Min(180, baseAlpha + 20));
             _stroke.StrokeWidth = 1.87f;
             canvas.DrawPath(trailPath, _stroke);
             _stroke.Color = new SKColor(18, 24, 40, baseAlpha);
@@ -349,7 +350,7 @@ public sealed class GameRenderer : IDisposable
         // capped at 200.
         byte a = (byte)Math.Clamp(core.Alpha + (lightTerrain ? 40 : 20), 0, 255);
         _stroke.Color = lightTerrain
-            ? new SKColor(255, 255, 255, (byte)Math.Clamp((int)a - 20, 0, 200))
+            ? new SKColor(255, 255, 255, (byte)Math.Clamp(a - 20, 0, 200))
             : new SKColor(16, 20, 32, a);
         // Light terrain draws a wide white halo and then a dark middle band; dark terrain draws a
         // single dark band. The core is always drawn last, on top.
@@ -378,15 +379,15 @@ public sealed class GameRenderer : IDisposable
         canvas.Translate(b.X, b.Y);
         // Scales the mortar 1.5x about its base so it grows in place; all offsets below are in
         // unscaled meters around the base.
-        canvas.Scale(1.5f);
+        canvas.Scale(MortarDims.DrawScale);
         canvas.Translate(-b.X, -b.Y);
 
         float rad = mortar.TubeAngleDeg * MathF.PI / 180f;
         var dir = new Vector2(MathF.Cos(rad), MathF.Sin(rad));
         // The tube pivots 1.85 m above the base; the bipod legs start 38% of the tube length along
         // it, so they follow the elevation.
-        var pivot = new Vector2(b.X, b.Y + 1.85f);
-        float L = 13.75f;
+        var pivot = new Vector2(b.X, b.Y + MortarDims.UnscaledBreechHeight);
+        float L = MortarDims.UnscaledTubeLength;
 
         var ink   = new SKColor(12, 14, 16);
         var steel = new SKColor(110, 118, 124);
@@ -434,7 +435,7 @@ public sealed class GameRenderer : IDisposable
         _fill.Color = steel;
         canvas.DrawRoundRect(0f, -1.05f, L, 2.1f, 0.38f, 0.38f, _fill);
         _fill.Color = steelHi;
-        canvas.DrawRoundRect(0.45f, 0.294f, L - 1f, 0.44099995f, 0.2f, 0.2f, _fill);
+        canvas.DrawRoundRect(0.45f, 0.294f, L - 1f, 2.1f * 0.21f, 0.2f, 0.2f, _fill);
         _fill.Color = gun;
         canvas.DrawRect(L * 0.20f, -1.19f, 0.48f, 2.38f, _fill);
         canvas.DrawRect(L * 0.52f, -1.15f, 0.38f, 2.3f, _fill);
@@ -535,7 +536,7 @@ public sealed class GameRenderer : IDisposable
     {
         if (shell.State != ShellState.InFlight) return;
         var p = shell.Position;
-        float r = 0.55f;
+        float r = WorldUnits.ShellRadius;
         if (shell.Trail.Count > 2)
         {
             // Only the last six trail points get dots, alpha rising from 40 to 100 toward the

@@ -48,8 +48,8 @@ public sealed class GameSession
     /// <summary>
     /// The clamp lives on the session, so the tube angle is always 25–75° when set through here.
     /// </summary>
-    public float AngleDeg { get => Mortar.TubeAngleDeg; set => Mortar.TubeAngleDeg = Math.Clamp(value, 25f, 75f); }
-    public float Power { get => _power; set => _power = Math.Clamp(value, 30f, 100f); }
+    public float AngleDeg { get => Mortar.TubeAngleDeg; set => Mortar.TubeAngleDeg = Math.Clamp(value, ShotSimulator.MinAngle, ShotSimulator.MaxAngle); }
+    public float Power { get => _power; set => _power = Math.Clamp(value, ShotSimulator.MinPower, ShotSimulator.MaxPower); }
     public float MuzzleSpeed => ShotSimulator.MuzzleSpeedFromPower(Power);
     public bool ShowTrajectory { get; set; }
 
@@ -332,8 +332,8 @@ public sealed class GameSession
         shell.Age += dt;
         var pos = shell.Position;
         var vel = shell.Velocity;
-        // Gravity is passed as 9.81 m/s² with +Y up, so it acts downward on the shell.
-        ProjectilePhysics.Integrate(ref pos, ref vel, dt, Scenario.WindAccelX, Scenario.DragCoefficient, 9.81f);
+        // Gravity is passed as a positive magnitude with +Y up, so it acts downward on the shell.
+        ProjectilePhysics.Integrate(ref pos, ref vel, dt, Scenario.WindAccelX, Scenario.DragCoefficient, WorldUnits.Gravity);
         shell.Position = pos;
         shell.Velocity = vel;
 
@@ -360,7 +360,7 @@ public sealed class GameSession
         {
             float terrainY = Scenario.Terrain.Sample(pos.X);
             // ~0.55 m fall per coarse step — tight termination, no crater pop.
-            if (pos.Y > terrainY + 0.55f)
+            if (pos.Y > terrainY + WorldUnits.ShellRadius)
             {
                 result = FireResult.None;
             }
@@ -368,7 +368,7 @@ public sealed class GameSession
             {
                 // Snap to half the tolerance above the surface so the explosion and archived trail
                 // sit on the ground.
-                pos.Y = terrainY + 0.275f;
+                pos.Y = terrainY + WorldUnits.ShellRadius * 0.5f;
                 shell.Position = pos;
 
                 // Ground splash counts as a hit within 0.65 of the target width horizontally and
@@ -471,7 +471,7 @@ public sealed class GameSession
         {
             // Smoke disappears 3 s after it was spawned; a trail with fewer than two points is
             // then discarded by Update.
-            if (points[i].Age >= 3f)
+            if (points[i].Age >= TrailSmoke.Lifetime)
                 points.RemoveAt(i);
         }
     }
@@ -536,8 +536,8 @@ public sealed class GameSession
             var p = _particles[i];
             p.Life -= dt;
             if (p.Life <= 0) { _particles.RemoveAt(i); continue; }
-            // Half of 9.81, so debris falls at about 0.55 g.
-            p.Velocity.Y -= 5.3955f * dt; // particles feel lighter
+            // Debris falls at 0.55 g.
+            p.Velocity.Y -= WorldUnits.Gravity * 0.55f * dt; // particles feel lighter
             // The damping is applied per tick rather than per second, so its strength depends on
             // the frame rate.
             p.Velocity *= 0.985f;
@@ -597,10 +597,10 @@ public sealed class Scenario
         // candidates until one proves solvable.
         for (int attempt = 0; attempt < 80; attempt++)
         {
-            const float worldWidth = 420f;
+            const float worldWidth = WorldUnits.DefaultWidth;
             // Later attempts flatten the mountain to 0.82 so a shot over it becomes easier to
             // find.
-            var terrain = TerrainGenerator.Generate(rng, worldWidth, 220,
+            var terrain = TerrainGenerator.Generate(rng, worldWidth, WorldUnits.DefaultHeight,
                 bigMountain: attempt < 40 ? 1f : 0.82f);
 
             float mortarX = rng.NextSingle(18f, 32f);
@@ -645,8 +645,8 @@ public sealed class Scenario
         // XOR gives the fallback its own random stream, distinct from the 80 attempts made with
         // the same seed.
         var rng = new Random(seed ^ 0x5F3759DF);
-        const float worldWidth = 420f;
-        var terrain = TerrainGenerator.Generate(rng, worldWidth, 220, bigMountain: 0.55f);
+        const float worldWidth = WorldUnits.DefaultWidth;
+        var terrain = TerrainGenerator.Generate(rng, worldWidth, WorldUnits.DefaultHeight, bigMountain: 0.55f);
         float mortarX = 24f;
         float targetX = worldWidth - 36f;
         var mortarBase = new Vector2(mortarX, terrain.Sample(mortarX));
