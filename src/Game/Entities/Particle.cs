@@ -1,5 +1,4 @@
 using System.Numerics;
-using Mortar.Game.Terrain;
 using SkiaSharp;
 
 namespace Mortar.Game.Entities;

@@ -12,7 +12,7 @@ public static class ProjectilePhysics
         const float targetSubstep = 0.008f;
         // Substeps aim for about 8 ms each but never exceed 8, so a 0.1 s step runs 8 substeps of
         // 12.5 ms rather than 13.
-        var subs = System.Math.Clamp((int)System.MathF.Ceiling(dt / targetSubstep), 1, 8);
+        var subs = Math.Clamp((int)MathF.Ceiling(dt / targetSubstep), 1, 8);
         var sub = dt / subs;
         for (var s = 0; s < subs; s++)
         {
@@ -38,33 +38,33 @@ public static class ProjectilePhysics
     }
 
     /// <summary>Closed-form (vacuum parabola) — used for the clean launch preview arc only.</summary>
-    public static System.Collections.Generic.List<System.Numerics.Vector2> SampleVacuumArc(System.Numerics.Vector2 origin, float angleDeg, float muzzleSpeed, float duration, int samples, float gravity = WorldUnits.Gravity)
+    public static List<Vector2> SampleVacuumArc(Vector2 origin, float angleDeg, float muzzleSpeed, float duration, int samples, float gravity = WorldUnits.Gravity)
     {
         // Samples+1 points cover both endpoints, t=0 and t=duration; samples of zero divides by
         // zero.
-        var result = new System.Collections.Generic.List<System.Numerics.Vector2>(samples + 1);
-        var rad = angleDeg * System.MathF.PI / 180f;
-        var vx = muzzleSpeed * System.MathF.Cos(rad);
-        var vy = muzzleSpeed * System.MathF.Sin(rad);
+        var result = new List<Vector2>(samples + 1);
+        var rad = angleDeg * MathF.PI / 180f;
+        var vx = muzzleSpeed * MathF.Cos(rad);
+        var vy = muzzleSpeed * MathF.Sin(rad);
         for (var i = 0; i <= samples; i++)
         {
             var t = duration * (i / (float)samples);
             var x = origin.X + vx * t;
             var y = origin.Y + vy * t - 0.5f * gravity * t * t;
-            result.Add(new System.Numerics.Vector2(x, y));
+            result.Add(new Vector2(x, y));
         }
         return result;
     }
 
     /// <summary>Matches <seealso cref="Entities.ShellProjectile"/> integration — wind + true drag (predictive marker).</summary>
-    public static System.Collections.Generic.List<System.Numerics.Vector2> SamplePredictedArc(Vector2 origin, float angleDeg, float muzzleSpeed, float windAccelX, float dragCoefficient, float maxTime, float minY, float dt = 0.04f)
+    public static List<Vector2> SamplePredictedArc(Vector2 origin, float angleDeg, float muzzleSpeed, float windAccelX, float dragCoefficient, float maxTime, float minY, float dt = 0.04f)
     {
         // The origin is the first point, and the loop caps the list at 400 points whatever maxTime
         // is.
-        var result = new System.Collections.Generic.List<System.Numerics.Vector2>(128) { origin };
+        var result = new List<Vector2>(128) { origin };
         var pos = origin;
-        var rad = angleDeg * System.MathF.PI / 180f;
-        var vel = new Vector2(muzzleSpeed * System.MathF.Cos(rad), muzzleSpeed * System.MathF.Sin(rad));
+        var rad = angleDeg * MathF.PI / 180f;
+        var vel = new Vector2(muzzleSpeed * MathF.Cos(rad), muzzleSpeed * MathF.Sin(rad));
         var t = 0f;
         while (t < maxTime && result.Count < 400)
         {

@@ -59,15 +59,15 @@ public static class ShotSimulator
     public static bool SimulatesHit(HeightMap terrain, Vector2 mortarBase, float muzzleWorldY,
         Target target, float angleDeg, float power, float windAccelX, float dragCoefficient)
     {
-        var rad = angleDeg * System.MathF.PI / 180f;
+        var rad = angleDeg * MathF.PI / 180f;
         // Spawn at the muzzle tip, one tube length from the pivot.
         var origin = new Vector2(
-            mortarBase.X + System.MathF.Cos(rad) * MortarUnit.TubeLength,
-            muzzleWorldY + System.MathF.Sin(rad) * MortarUnit.TubeLength);
+            mortarBase.X + MathF.Cos(rad) * MortarUnit.TubeLength,
+            muzzleWorldY + MathF.Sin(rad) * MortarUnit.TubeLength);
         // For example power 100 gives 28 + 115 = 143 units per second.
         var speed = MuzzleSpeedFromPower(power);
         var pos = origin;
-        var vel = new Vector2(System.MathF.Cos(rad) * speed, System.MathF.Sin(rad) * speed);
+        var vel = new Vector2(MathF.Cos(rad) * speed, MathF.Sin(rad) * speed);
         const float dt = 0.02f;
         const float maxTime = 30f;
         var t = 0f;
@@ -90,7 +90,7 @@ public static class ShotSimulator
             if (pos.Y <= ground + WorldUnits.ShellRadius)
             {
                 // Ground before target → miss (unless close to the target)
-                var dx = System.MathF.Abs(pos.X - target.Position.X);
+                var dx = MathF.Abs(pos.X - target.Position.X);
                 return dx <= target.Width * 0.65f && pos.Y <= target.Position.Y + target.Height * 0.5f;
             }
         }
